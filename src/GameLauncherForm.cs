@@ -615,7 +615,7 @@ namespace WindowsFormsApp3
 
 		private static void createshortcut(string lnkfilepath, string args = "")
 		{
-			WshShell wshShell = (WshShell)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
+			WshShell wshShell = new WshShell();
 			string fullPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
 			string text = Path.Combine(fullPath, "破雪刃.lnk");
 			IWshShortcut iWshShortcut = (IWshShortcut)wshShell.CreateShortcut(text);
