@@ -357,6 +357,7 @@ namespace WindowsFormsApp3
 
 		public static void _reportStep(int step)
 		{
+			HttpUtils.Http(stepUrl + step, "GET", "application/json;charset=utf-8", null, null);
 		}
 
 		public void ReportStep(int step)
