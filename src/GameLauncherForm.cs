@@ -111,9 +111,9 @@ namespace WindowsFormsApp3
 		{
 			JObject jObject = (JObject)JsonConvert.DeserializeObject(content);
 			m_url = jObject["data"]["down_url"].ToString();
-			m_totalSize = (int)jObject["data"]["pack_size"];
+			m_totalSize = (long)jObject["data"]["pack_size"];
 			m_md5 = jObject["data"]["md5"].ToString();
-			m_maxValue = (int)m_totalSize;
+			m_maxValue = m_totalSize;
 		}
 
 		public GameLauncherForm(string[] args)
@@ -193,7 +193,7 @@ namespace WindowsFormsApp3
             webBrowser1.Navigated += webBrowser1_Navigated;
             webBrowser1.Navigating += webBrowser1_Navigating;
             webBrowser1.NewWindow += new CancelEventHandler(this.GameLauncherForm_NewWindow);
-            downTrackBar.Maximum = (int)m_totalSize; // 确保设置进度条的最大值
+            downTrackBar.Maximum = (int)(m_totalSize / 1024); // 确保设置进度条的最大值
 		}
 
         private void webBrowser1_DocumentCompleted(object sender, WebBrowserDocumentCompletedEventArgs e)
@@ -433,7 +433,7 @@ namespace WindowsFormsApp3
 
 		public bool TryOpenUnityDemoExe(string args)
 		{
-			if (File.Exists(m_saveFile) && !m_downloading && DownloadThread.GetMD5FromFile(m_saveFile) != m_md5)
+			if (m_md5 != "" && File.Exists(m_saveFile) && !m_downloading && DownloadThread.GetMD5FromFile(m_saveFile) != m_md5)
 			{
 				UpdateTipsLbl("需要下载最新资源", write2Log: true);
 				File.Delete(m_saveFile);
@@ -533,7 +533,7 @@ namespace WindowsFormsApp3
 
 		private void UpdateProgressCurValue(int curValue)
 		{
-			if (downTrackBar.Value == 0 || curValue > downTrackBar.Value + 1048576)
+			if (downTrackBar.Value == 0 || curValue > downTrackBar.Value + 1024)
 			{
 				downTrackBar.Value = curValue;
 			}
@@ -579,7 +579,7 @@ namespace WindowsFormsApp3
 		{
 			if (IsHandleCreated)
 			{
-				Invoke(new Action<int>(UpdateProgressMaxValue), (int)totalSize);
+				Invoke(new Action<int>(UpdateProgressMaxValue), (int)(totalSize / 1024));
 			}
 		}
 
@@ -587,7 +587,7 @@ namespace WindowsFormsApp3
 		{
 			if (IsHandleCreated)
 			{
-				Invoke(new Action<int>(UpdateProgressCurValue), (int)curDownloadSize);
+				Invoke(new Action<int>(UpdateProgressCurValue), (int)(curDownloadSize / 1024));
 			}
 		}
 

@@ -43,6 +43,11 @@ public class GameLauncherFormTests
 		return typeof(GameLauncherForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
 	}
 
+	private static void Call(GameLauncherForm form, string name, params object[] args)
+	{
+		typeof(GameLauncherForm).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+	}
+
 	private static void Raise(Control control, string name, EventArgs e)
 	{
 		typeof(Control).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { e.GetType() }, null).Invoke(control, new object[] { e });
@@ -125,14 +130,24 @@ public class GameLauncherFormTests
 		GameLauncherForm form = new GameLauncherForm(new string[0]);
 		Assert.Equal("解压完成", Tips(form).Text);
 		Assert.False((bool)Field(form, "m_downloading"));
+		form.parseFromStr("{\"data\":{\"down_url\":\"u\",\"pack_size\":3000000000,\"md5\":\"m\"}}");
+		Assert.Equal("m", Field(form, "m_md5"));
+		Assert.NotEqual(IntPtr.Zero, form.Handle);
+		Call(form, "OnEventDownloadStart", 3000000000L);
+		Call(form, "OnEventDownloadIng", 2900000000L);
 	}
 
 	[Fact]
-	public void AnOutdatedPackageIsDeletedWithTheGameAndDownloadedAgain()
+	public void AnOutdatedPackageIsDeletedWithTheGameAndDownloadedAgainButNotWithoutTheServersMd5()
 	{
 		File.WriteAllText(Path.Combine(Dir, "pxr.zip"), "old version");
 		InstallGame();
 		WaitForInstall(new GameLauncherForm(new string[0]));
+		GameLauncherForm form = new GameLauncherForm(new string[0]);
+		typeof(GameLauncherForm).GetField("m_md5", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(form, "");
+		Assert.True(form.TryOpenUnityDemoExe(""));
+		Assert.True(File.Exists(Path.Combine(Dir, "pxr.zip")));
+		Assert.True(File.Exists(Path.Combine(Dir, "pxr", "whale.exe")));
 	}
 
 	[Fact]
