@@ -43,7 +43,7 @@ namespace WindowsFormsApp3
 
 		private string m_md5 = "";
 
-		private string m_loadUrl = "http://client.launcher.example/client/";
+		private string m_loadUrl = "https://client.launcher.example/client/";
 
 		private string m_file_parm = "";
 
@@ -718,7 +718,10 @@ namespace WindowsFormsApp3
 			e.Cancel = true;
 			WebBrowser webBrowser = (WebBrowser)sender;
 			string url = webBrowser.Document.ActiveElement.GetAttribute("href");
-			openUrl(url);
+			if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+			{
+				openUrl(uri.AbsoluteUri);
+			}
 		}
 
 		private void openUrl(string url)
