@@ -221,7 +221,15 @@ namespace WindowsFormsApp3
 			enumerator.MoveNext();
 			ManagementBaseObject managementBaseObject = enumerator.Current;
 			uint num = (uint)managementBaseObject["ParentProcessId"];
-			Process processById = Process.GetProcessById((int)num);
+			Process processById;
+			try
+			{
+				processById = Process.GetProcessById((int)num);
+			}
+			catch (ArgumentException)
+			{
+				return text;
+			}
 			int num2 = processById.ProcessName.IndexOf("_");
 			if (num2 >= 0 && text == "")
 			{
