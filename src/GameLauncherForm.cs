@@ -160,7 +160,7 @@ namespace WindowsFormsApp3
 			if (cJObject)
 			{
 				string str2 = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-				if (!Directory.Exists(str2 + "/破雪刃.lnk"))
+				if (!File.Exists(str2 + "/破雪刃.lnk"))
 				{
 					createshortcut(str2 + "/破雪刃.lnk");
 				}
@@ -275,8 +275,8 @@ namespace WindowsFormsApp3
 				}
 				StreamReader streamReader = new StreamReader(text);
 				string text2 = streamReader.ReadToEnd();
-				pxrConfig = (JObject)JsonConvert.DeserializeObject(text2);
 				streamReader.Close();
+				pxrConfig = (JObject)JsonConvert.DeserializeObject(text2);
 				return pxrConfig["userInfo"]["basePath"].ToString();
 			}
 			catch (Exception ex)
@@ -303,8 +303,8 @@ namespace WindowsFormsApp3
 				}
 				StreamReader streamReader = new StreamReader(text);
 				string text3 = streamReader.ReadToEnd();
-				JObject jObject = (JObject)JsonConvert.DeserializeObject(text3);
 				streamReader.Close();
+				JObject jObject = (JObject)JsonConvert.DeserializeObject(text3);
 				return jObject["userInfo"]["step"].ToString();
 			}
 			catch (Exception ex)
@@ -535,7 +535,10 @@ namespace WindowsFormsApp3
 			else
 			{
 				downTipsLabel.Text = txt;
-				WriteLog.WritetoLog(txt);
+				if (write2Log)
+				{
+					WriteLog.WritetoLog(txt);
+				}
 			}
 		}
 
