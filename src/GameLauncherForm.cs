@@ -565,7 +565,7 @@ namespace WindowsFormsApp3
 			downloadThread.eventDownloadIng += OnEventDownloadIng;
 			downloadThread.eventCheckingMd5 += OnEventCheckMd5;
 			downloadThread.eventDownloadDone += OnEventDownloadDone;
-			new Thread(StartThread).Start(downloadThread);
+			new Thread(StartThread) { IsBackground = true }.Start(downloadThread);
 			WriteLog.WritetoLog("开启一个线程进行下载");
 			m_downloading = true;
 		}
