@@ -153,7 +153,7 @@ namespace WindowsFormsApp3
 			if (m_parentArgs != "")
 			{
 				string[] array = Regex.Split(m_parentArgs, "\\s{1,}");
-				args = Enumerable.Concat<string>((IEnumerable<string>)args, (IEnumerable<string>)array).ToArray();
+				args = args.Concat(array).ToArray();
 				m_parentArgs = "";
 			}
 			WriteLog.WritetoLog("获取工作目录:" + basePath);
@@ -359,8 +359,7 @@ namespace WindowsFormsApp3
 
 		private static string GetMacAddress()
 		{
-			string result = "";
-			return result;
+			return "";
 		}
 
 		public static void _reportStep(int step)
@@ -394,8 +393,7 @@ namespace WindowsFormsApp3
 				while (zipInputStream.GetNextEntry() is ZipEntry zipEntry)
 				{
 					string text = "";
-					string text2 = "";
-					text2 = zipEntry.Name;
+					string text2 = zipEntry.Name;
 					if (text2 != "")
 					{
 						text = Path.GetDirectoryName(text2) + "\\";
@@ -407,7 +405,7 @@ namespace WindowsFormsApp3
 						continue;
 					}
 					Directory.CreateDirectory(strDirectory + text);
-					if (!(fileName != ""))
+					if (fileName == "")
 					{
 						continue;
 					}
@@ -415,7 +413,7 @@ namespace WindowsFormsApp3
 					{
 						using (FileStream fileStream = File.Create(strDirectory + text + fileName))
 						{
-							int num = 2048;
+							int num;
 							byte[] array = new byte[2048];
 							while (true)
 							{
@@ -480,7 +478,7 @@ namespace WindowsFormsApp3
 					{
 						UseShellExecute = true
 					};
-					_ = Process.Start(startInfo);
+					Process.Start(startInfo);
 					m_lstString = "";
 					Environment.Exit(0);
 				}
@@ -657,7 +655,7 @@ namespace WindowsFormsApp3
 			if (m_lstString.Length > 0)
 			{
 				FCDATASTRUCT fCDATASTRUCT = default(FCDATASTRUCT);
-				fCDATASTRUCT.dwMsgID = 1;
+				fCDATASTRUCT.dwMsgID = FCMsg_SHOWWND;
 				fCDATASTRUCT.sarr = "";
 				fCDATASTRUCT.dwData = fCDATASTRUCT.sarr.Length;
 				int num = Marshal.SizeOf(typeof(FCDATASTRUCT));
@@ -670,7 +668,7 @@ namespace WindowsFormsApp3
 				lParam.cbData = num;
 				lParam.dwData = 1;
 				int hwnd = int.Parse(m_lstString);
-				int value = SendMessage(hwnd, WM_COPYDATA, 0, ref lParam);
+				SendMessage(hwnd, WM_COPYDATA, 0, ref lParam);
 			}
 		}
 
@@ -772,11 +770,9 @@ namespace WindowsFormsApp3
 							num = text3.IndexOf(".EXE", StringComparison.Ordinal);
 						}
 						string fileName = text3.Substring(1, num + 3);
-						Process process = Process.Start(fileName, url);
-						if (process == null)
+						if (Process.Start(fileName, url) == null)
 						{
-							Process process2 = Process.Start("explorer.exe", url);
-							if (process2 == null)
+							if (Process.Start("explorer.exe", url) == null)
 							{
 								Process.Start(url);
 							}
@@ -785,8 +781,7 @@ namespace WindowsFormsApp3
 				}
 				else
 				{
-					Process process3 = Process.Start("explorer.exe", url);
-					if (process3 == null)
+					if (Process.Start("explorer.exe", url) == null)
 					{
 						Process.Start(url);
 					}
