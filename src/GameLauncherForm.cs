@@ -49,7 +49,7 @@ namespace WindowsFormsApp3
 
 		private string m_parentArgs = "";
 
-		private string m_lstString = "";
+		private string m_targetHwnd = "";
 
 		private string m_saveFile;
 
@@ -132,13 +132,13 @@ namespace WindowsFormsApp3
 			{
 			}
 			m_instance = this;
-			bool cJObject = true;
-			string str = readBasePath();
-			if (!string.IsNullOrEmpty(str) && Directory.Exists(str))
+			bool firstRun = true;
+			string savedBasePath = readBasePath();
+			if (!string.IsNullOrEmpty(savedBasePath) && Directory.Exists(savedBasePath))
 			{
-				basePath = str;
+				basePath = savedBasePath;
 				m_stepLastTime = pxrConfig["userInfo"]["stepLastTime"].ToString();
-				cJObject = false;
+				firstRun = false;
 			}
 			else
 			{
@@ -157,12 +157,12 @@ namespace WindowsFormsApp3
 				m_parentArgs = "";
 			}
 			WriteLog.WritetoLog("获取工作目录:" + basePath);
-			if (cJObject)
+			if (firstRun)
 			{
-				string str2 = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-				if (!File.Exists(str2 + "/破雪刃.lnk"))
+				string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+				if (!File.Exists(desktopPath + "/破雪刃.lnk"))
 				{
-					createshortcut(str2 + "/破雪刃.lnk");
+					createshortcut(desktopPath + "/破雪刃.lnk");
 				}
 			}
 			m_step = readStepConfig();
@@ -213,40 +213,40 @@ namespace WindowsFormsApp3
 
         private string getFileParms()
 		{
-			string text = pxrConfig["userInfo"]["fileParms"].ToString();
+			string fileParms = pxrConfig["userInfo"]["fileParms"].ToString();
 			int id = Process.GetCurrentProcess().Id;
 			string queryString = string.Format("SELECT ParentProcessId FROM Win32_Process WHERE ProcessId = {0}", id);
 			ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher("root\\CIMV2", queryString);
 			ManagementObjectCollection.ManagementObjectEnumerator enumerator = managementObjectSearcher.Get().GetEnumerator();
 			enumerator.MoveNext();
 			ManagementBaseObject managementBaseObject = enumerator.Current;
-			uint num = (uint)managementBaseObject["ParentProcessId"];
-			Process processById;
+			uint parentId = (uint)managementBaseObject["ParentProcessId"];
+			Process parentProcess;
 			try
 			{
-				processById = Process.GetProcessById((int)num);
+				parentProcess = Process.GetProcessById((int)parentId);
 			}
 			catch (ArgumentException)
 			{
-				return text;
+				return fileParms;
 			}
-			int num2 = processById.ProcessName.IndexOf("_");
-			if (num2 >= 0 && text == "")
+			int underscoreIndex = parentProcess.ProcessName.IndexOf("_");
+			if (underscoreIndex >= 0 && fileParms == "")
 			{
-				text = processById.ProcessName.Substring(num2 + 1, processById.ProcessName.Length - num2 - 1);
-				string text2 = Application.StartupPath + "\\pxrConfig.json";
-				pxrConfig["userInfo"]["fileParms"] = text;
+				fileParms = parentProcess.ProcessName.Substring(underscoreIndex + 1, parentProcess.ProcessName.Length - underscoreIndex - 1);
+				string configPath = Application.StartupPath + "\\pxrConfig.json";
+				pxrConfig["userInfo"]["fileParms"] = fileParms;
 				string contents = JsonConvert.SerializeObject(pxrConfig, Formatting.Indented);
-				File.WriteAllText(text2, contents);
+				File.WriteAllText(configPath, contents);
 			}
-			string escapedName = processById.ProcessName.Replace("\\", "\\\\").Replace("'", "\\'");
+			string escapedName = parentProcess.ProcessName.Replace("\\", "\\\\").Replace("'", "\\'");
 			ManagementObjectSearcher managementObjectSearcher2 = new ManagementObjectSearcher("SELECT CommandLine FROM Win32_Process WHERE Name = '" + escapedName + ".exe'");
 			foreach (ManagementObject managementObject in managementObjectSearcher2.Get())
 			{
 				m_parentArgs = managementObject["CommandLine"].ToString();
 				break;
 			}
-			return text;
+			return fileParms;
 		}
 
 		public void AppLogin(string ret)
@@ -268,15 +268,15 @@ namespace WindowsFormsApp3
 		{
 			try
 			{
-				string text = Application.StartupPath + "\\pxrConfig.json";
-				if (!File.Exists(text))
+				string configPath = Application.StartupPath + "\\pxrConfig.json";
+				if (!File.Exists(configPath))
 				{
 					return "";
 				}
-				StreamReader streamReader = new StreamReader(text);
-				string text2 = streamReader.ReadToEnd();
+				StreamReader streamReader = new StreamReader(configPath);
+				string json = streamReader.ReadToEnd();
 				streamReader.Close();
-				pxrConfig = (JObject)JsonConvert.DeserializeObject(text2);
+				pxrConfig = (JObject)JsonConvert.DeserializeObject(json);
 				return pxrConfig["userInfo"]["basePath"].ToString();
 			}
 			catch (Exception ex)
@@ -290,21 +290,21 @@ namespace WindowsFormsApp3
 		{
 			try
 			{
-				string text = basePath + "/pxr/whale/stepConfig.json";
-				if (!File.Exists(text))
+				string stepConfigPath = basePath + "/pxr/whale/stepConfig.json";
+				if (!File.Exists(stepConfigPath))
 				{
-					string text2 = DateTime.Now.ToString("yyyy-MM-dd");
-					if (text2 == m_stepLastTime)
+					string today = DateTime.Now.ToString("yyyy-MM-dd");
+					if (today == m_stepLastTime)
 					{
 						return "1";
 					}
 					writeStepLastTime();
 					return "";
 				}
-				StreamReader streamReader = new StreamReader(text);
-				string text3 = streamReader.ReadToEnd();
+				StreamReader streamReader = new StreamReader(stepConfigPath);
+				string json = streamReader.ReadToEnd();
 				streamReader.Close();
-				JObject jObject = (JObject)JsonConvert.DeserializeObject(text3);
+				JObject jObject = (JObject)JsonConvert.DeserializeObject(json);
 				return jObject["userInfo"]["step"].ToString();
 			}
 			catch (Exception ex)
@@ -323,13 +323,13 @@ namespace WindowsFormsApp3
 				{
 					Directory.CreateDirectory(startupPath);
 				}
-				string path2 = startupPath + "\\pxrConfig.json";
+				string configPath = startupPath + "\\pxrConfig.json";
 				pxrConfig = (JObject)JsonConvert.DeserializeObject("{\"userInfo\": { \"basePath\": \"\", \"stepLastTime\": \"\"}}");
 				pxrConfig["userInfo"]["fileParms"] = fileParms;
 				pxrConfig["userInfo"]["basePath"] = path;
 				pxrConfig["userInfo"]["stepLastTime"] = DateTime.Now.ToString("yyyy-MM-dd");
 				string contents = JsonConvert.SerializeObject(pxrConfig, Formatting.Indented);
-				File.WriteAllText(path2, contents);
+				File.WriteAllText(configPath, contents);
 			}
 			catch (Exception ex)
 			{
@@ -479,7 +479,7 @@ namespace WindowsFormsApp3
 						UseShellExecute = true
 					};
 					Process.Start(startInfo);
-					m_lstString = "";
+					m_targetHwnd = "";
 					Environment.Exit(0);
 				}
 				return true;
@@ -626,9 +626,9 @@ namespace WindowsFormsApp3
 		private static void createshortcut(string lnkfilepath, string args = "")
 		{
 			WshShell wshShell = new WshShell();
-			string fullPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
-			string text = Path.Combine(fullPath, "破雪刃.lnk");
-			IWshShortcut iWshShortcut = (IWshShortcut)wshShell.CreateShortcut(text);
+			string desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+			string lnkPath = Path.Combine(desktopPath, "破雪刃.lnk");
+			IWshShortcut iWshShortcut = (IWshShortcut)wshShell.CreateShortcut(lnkPath);
 			iWshShortcut.TargetPath = Assembly.GetEntryAssembly().Location;
 			iWshShortcut.IconLocation = Directory.GetCurrentDirectory() + "/icon.ico";
 			iWshShortcut.WorkingDirectory = Directory.GetCurrentDirectory();
@@ -652,22 +652,22 @@ namespace WindowsFormsApp3
 
 		protected void sendQuit()
 		{
-			if (m_lstString.Length > 0)
+			if (m_targetHwnd.Length > 0)
 			{
-				FCDATASTRUCT fCDATASTRUCT = default(FCDATASTRUCT);
-				fCDATASTRUCT.dwMsgID = FCMsg_SHOWWND;
-				fCDATASTRUCT.sarr = "";
-				fCDATASTRUCT.dwData = fCDATASTRUCT.sarr.Length;
-				int num = Marshal.SizeOf(typeof(FCDATASTRUCT));
-				byte[] db = new byte[num];
-				GCHandle gCHandle = GCHandle.Alloc(db, GCHandleType.Pinned);
-				IntPtr ptr = gCHandle.AddrOfPinnedObject();
-				Marshal.StructureToPtr(fCDATASTRUCT, ptr, fDeleteOld: false);
+				FCDATASTRUCT data = default(FCDATASTRUCT);
+				data.dwMsgID = FCMsg_SHOWWND;
+				data.sarr = "";
+				data.dwData = data.sarr.Length;
+				int size = Marshal.SizeOf(typeof(FCDATASTRUCT));
+				byte[] buffer = new byte[size];
+				GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+				IntPtr ptr = handle.AddrOfPinnedObject();
+				Marshal.StructureToPtr(data, ptr, fDeleteOld: false);
 				COPYDATASTRUCT lParam = default(COPYDATASTRUCT);
 				lParam.lpData = ptr.ToInt32();
-				lParam.cbData = num;
+				lParam.cbData = size;
 				lParam.dwData = 1;
-				int hwnd = int.Parse(m_lstString);
+				int hwnd = int.Parse(m_targetHwnd);
 				SendMessage(hwnd, WM_COPYDATA, 0, ref lParam);
 			}
 		}
@@ -908,6 +908,6 @@ namespace WindowsFormsApp3
 			public int dwData;
 		}
 
-		private delegate void SetTextCallback(string t, bool w);
+		private delegate void SetTextCallback(string txt, bool write2Log);
 	}
 }
